@@ -1,9 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using BetterRiding.Registry;
-using BetterRiding.Systems;
-using BetterRiding.Utils;
 using HarmonyLib;
 using ServerSync;
 using System;

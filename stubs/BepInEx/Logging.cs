@@ -1,0 +1,36 @@
+// Stand-in for BepInEx.Logging (plain replacement; the loader cannot be had here): log sources write to the console and keep recent lines.
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging {
+    [Flags]
+    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+
+    public static class Logger {
+        public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
+    }
+
+    public class ManualLogSource {
+        // The last 1000 lines logged by any source, as "[Level:Source] message".
+        public static readonly List<string> Lines = new();
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public void Log(LogLevel level, object data) {
+            string line = $"[{level}:{SourceName}] {data}";
+            lock (Lines) {
+                Lines.Add(line);
+                if (Lines.Count > 1000) Lines.RemoveAt(0);
+            }
+            System.Console.WriteLine(line);
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}

@@ -1,0 +1,36 @@
+// Stand-in for UnityEngine.EventSystems (UIBehaviour, EventSystem, pointer event data and the drag
+// handler interfaces): plain replacement; events are sent by StandIns.Engine.Drag. The engine cannot be
+// had here.
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+    }
+
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public InputButton button { get; set; }
+        public bool dragging { get; set; }
+    }
+
+    public interface IEventSystemHandler { }
+    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+}
