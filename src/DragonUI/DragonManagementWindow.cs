@@ -27,7 +27,6 @@ namespace BetterRiding.DragonUI
 
         private static GameObject? _canvasObject;
         private static RectTransform? _windowRect;
-        private static DragonPreviewRenderer? _preview;
         private static DragonInventoryPanel? _inventoryPanel;
         private static Text? _nameText;
         private static Text? _healthText;
@@ -70,27 +69,15 @@ namespace BetterRiding.DragonUI
         }
 
         /// <summary>
-        /// Disposes the preview before destroying the canvas, so its camera, clone and texture
-        /// (which live outside the canvas) go too.
+        /// Destroying the canvas destroys the preview renderer, whose OnDestroy disposes its
+        /// camera, clone and texture (which live outside the canvas).
         /// </summary>
         public static void Close()
         {
-            if (_preview != null)
-                _preview.Cleanup();
-
             if (_canvasObject != null)
                 Object.Destroy(_canvasObject);
 
             _canvasObject = null;
-            _windowRect = null;
-            _preview = null;
-            _inventoryPanel = null;
-            _nameText = null;
-            _healthText = null;
-            _hungerText = null;
-            _behaviourText = null;
-            _foodText = null;
-            _feedText = null;
             _dragon = null;
         }
 
@@ -190,15 +177,11 @@ namespace BetterRiding.DragonUI
         }
 
         /// <summary>
-        /// Stores the choice as upper-case RRGGBB on the pet's ZDO after claiming ownership; a value
-        /// that does not parse as a colour is ignored.
+        /// Stores the chosen RRGGBB on the pet's ZDO after claiming ownership.
         /// </summary>
         private static void SetNameColor(string hex)
         {
             if (_dragon == null)
-                return;
-
-            if (!ColorUtility.TryParseHtmlString("#" + hex, out Color color))
                 return;
 
             ZNetView view = _dragon.GetComponent<ZNetView>();
@@ -207,12 +190,7 @@ namespace BetterRiding.DragonUI
                 return;
 
             view.ClaimOwnership();
-
-            ZDO zdo = view.GetZDO();
-            if (zdo == null)
-                return;
-
-            zdo.Set(DragonNameColorKey, ColorUtility.ToHtmlStringRGB(color));
+            view.GetZDO().Set(DragonNameColorKey, hex);
             UpdateTexts();
         }
 
@@ -276,8 +254,7 @@ namespace BetterRiding.DragonUI
             RawImage previewImage = CreateRect(root, "Preview", new Vector2(20f, 56f), new Vector2(300f, 300f))
                 .gameObject.AddComponent<RawImage>();
 
-            _preview = window.AddComponent<DragonPreviewRenderer>();
-            _preview.Initialize(previewImage, _dragon!);
+            window.AddComponent<DragonPreviewRenderer>().Initialize(previewImage, _dragon!);
 
             _healthText = CreateText(root, "Health", new Vector2(20f, 366f), new Vector2(300f, 24f), 16);
             _hungerText = CreateText(root, "Hunger", new Vector2(20f, 392f), new Vector2(300f, 24f), 16);
