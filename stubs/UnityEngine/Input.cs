@@ -34,12 +34,14 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
     }
 
+    // As under the loader: Unity's log lines go to the "Unity Log" source (console and ManualLogSource.Lines).
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => System.Console.WriteLine("Exception: " + exception);
+        private static readonly BepInEx.Logging.ManualLogSource s_log = new("Unity Log");
+        public static void Log(object message) => s_log.LogInfo(message);
+        public static void LogWarning(object message) => s_log.LogWarning(message);
+        public static void LogError(object message) => s_log.LogError(message);
+        public static void LogException(Exception exception) => s_log.LogError(exception);
     }
 
     public enum KeyCode
