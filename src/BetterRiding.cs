@@ -149,6 +149,7 @@ namespace BetterRiding {
         /// the client's own.
         /// </summary>
         private static ConfigEntry<bool> _serverConfigLocked = null!;
+        private FileSystemWatcher _watcher = null!;
 
         internal static AssetBundle GetAssetBundle(string filename) {
             Assembly execAssembly = Assembly.GetExecutingAssembly();
@@ -583,7 +584,8 @@ namespace BetterRiding {
         private void SetupWatcher() {
             // The watcher filters on the config file's name only. It also fires for a same-named
             // file in a subfolder, because subdirectories are included.
-            FileSystemWatcher watcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath, ConfigFileName);
+            // Kept in a field: a watcher only a local refers to can be collected, and its events stop.
+            FileSystemWatcher watcher = _watcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath, ConfigFileName);
             watcher.Changed += ReadConfigValues;
             watcher.Created += ReadConfigValues;
             watcher.Renamed += ReadConfigValues;

@@ -13,35 +13,25 @@ namespace BetterRiding {
 
         public static void RPC_BetterRiding_Version(ZRpc rpc, ZPackage pkg) {
             string version = pkg.ReadString();
-            string host = rpc.m_socket.GetHostName();
             BetterRidingPlugin.BetterRidingLogger.LogInfo("Version check, local: " + BetterRidingPlugin.ModVersion +
                                                           ", remote: " + version);
-            bool isServer = ZNet.instance.IsServer();
-
-            if (version == BetterRidingPlugin.ModVersion) {
-                if (isServer) {
-                    BetterRidingPlugin.BetterRidingLogger.LogInfo("Adding peer (" + host + ") to validated list");
-                    if (!ValidatedPeers.Contains(rpc)) ValidatedPeers.Add(rpc);
-                } else {
-                    BetterRidingPlugin.BetterRidingLogger.LogInfo("Received same version from server");
+            if (version != BetterRidingPlugin.ModVersion) {
+                if (!ZNet.instance.IsServer()) {
+                    // ShowConnectionError adds this text to the connect-failure panel.
+                    BetterRidingPlugin.ConnectionError =
+                        $"{BetterRidingPlugin.ModName} Installed: {BetterRidingPlugin.ModVersion}\n Needed: {version}";
+                    return;
                 }
-                return;
-            }
-
-            if (isServer) {
-                BetterRidingPlugin.BetterRidingLogger.LogWarning("Peer (" + host + ") has incompatible version " + version +
-                                                                 ", disconnecting");
+                BetterRidingPlugin.BetterRidingLogger.LogWarning("Peer (" + rpc.m_socket.GetHostName() +
+                                                                 ") has incompatible version, disconnecting");
+                ZNetPeer peer = ZNet.instance.GetPeer(rpc);
+                if (peer != null) ZNet.instance.Disconnect(peer);
+            } else if (ZNet.instance.IsServer()) {
+                BetterRidingPlugin.BetterRidingLogger.LogInfo("Adding peer (" + rpc.m_socket.GetHostName() + ") to validated list");
+                ValidatedPeers.Add(rpc);
             } else {
-                // ShowConnectionError adds this text to the connect-failure panel.
-                BetterRidingPlugin.ConnectionError =
-                    $"{BetterRidingPlugin.ModName} Installed: {BetterRidingPlugin.ModVersion}\n Needed: {version}";
-                BetterRidingPlugin.BetterRidingLogger.LogWarning("Server (" + host + ") needs " + BetterRidingPlugin.ModName +
-                                                                 " " + version + ", installed " +
-                                                                 BetterRidingPlugin.ModVersion + ", disconnecting");
+                BetterRidingPlugin.BetterRidingLogger.LogInfo("Received same version from server");
             }
-
-            ZNetPeer peer = ZNet.instance.GetPeer(rpc);
-            if (peer != null) ZNet.instance.Disconnect(peer);
         }
     }
 }

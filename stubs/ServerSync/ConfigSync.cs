@@ -1,8 +1,8 @@
 // Stand-in for the part of the ServerSync library that src/ServerSync/ServerSync.cs lacks (ConfigSync, CustomSyncedValueBase).
-// Plain replacement, compiled into the plugin: over the game's RPC on each new connection both ends send their versions and
-// turn away a peer older than their MinimumRequiredVersion (or one that needs a newer version of them); while the server's
-// locking entry is on, a client takes the server's values of the synced entries, keeping its own as LocalBaseValue (which is
-// what its cfg file keeps meanwhile) and getting them back on disconnect.
+// Plain replacement, compiled into the plugin: on each new connection both ends send their version over the game's RPC and
+// turn away a peer older than their MinimumRequiredVersion; the server also sends its lock and its values of the synced
+// entries, which a client takes while the lock is on, keeping its own as LocalBaseValue (which is what its cfg file keeps
+// meanwhile) and getting them back on disconnect.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +21,6 @@ internal class ConfigSync {
     public string? CurrentVersion;
     public string? MinimumRequiredVersion;
     public readonly List<OwnConfigEntryBase> allConfigs = new();
-    public readonly List<CustomSyncedValueBase> allCustomValues = new();
     private OwnConfigEntryBase? lockedConfig;
 
     public ConfigSync(string name) {
@@ -33,9 +32,6 @@ internal class ConfigSync {
     private string RpcName => Name + " ConfigSync";
 
     public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry) {
-        if (FindOwn(configEntry) is SyncedConfigEntry<T> known) return known;
-        // An entry bound again for the same setting (a new ConfigFile) replaces the old one.
-        allConfigs.RemoveAll(c => c.BaseConfig.Definition.Equals(configEntry.Definition));
         var synced = new SyncedConfigEntry<T>(configEntry);
         allConfigs.Add(synced);
         return synced;
@@ -51,7 +47,6 @@ internal class ConfigSync {
         peer.m_rpc.Register<ZPackage>(RpcName, (_, pkg) => Receive(net, peer, pkg));
         var pkg = new ZPackage();
         pkg.Write(CurrentVersion ?? "");
-        pkg.Write(MinimumRequiredVersion ?? "");
         pkg.Write(net.IsServer() && IsLocked);
         List<OwnConfigEntryBase> synced = net.IsServer() ? allConfigs.Where(c => c.SynchronizedConfig).ToList() : new();
         pkg.Write(synced.Count);
@@ -65,10 +60,9 @@ internal class ConfigSync {
 
     private void Receive(ZNet net, ZNetPeer peer, ZPackage pkg) {
         string version = pkg.ReadString();
-        string minimum = pkg.ReadString();
-        if (!VersionAtLeast(version, MinimumRequiredVersion) || !VersionAtLeast(CurrentVersion, minimum)) {
-            Log.LogWarning($"{DisplayName ?? Name}: peer ({peer.m_socket.GetHostName()}) runs version {version} and needs {minimum}; " +
-                           $"this side runs {CurrentVersion} and needs {MinimumRequiredVersion}. Disconnecting.");
+        if (!VersionAtLeast(version, MinimumRequiredVersion)) {
+            Log.LogWarning($"{DisplayName ?? Name}: peer ({peer.m_socket.GetHostName()}) runs version {version}, " +
+                           $"at least {MinimumRequiredVersion} is required. Disconnecting.");
             net.Disconnect(peer);
             return;
         }
@@ -133,26 +127,10 @@ internal class ConfigSync {
 
 internal abstract class CustomSyncedValueBase {
     public object? LocalBaseValue;
-    public readonly string Identifier;
-    public readonly Type Type;
-    public readonly int Priority;
+    public object? BoxedValue;
     // This replacement does not send custom values, so the local side always owns them.
     protected bool localIsOwner = true;
-    private object? boxedValue;
-    public event Action? ValueChanged;
-
-    public object? BoxedValue {
-        get => boxedValue;
-        set {
-            boxedValue = value;
-            ValueChanged?.Invoke();
-        }
-    }
 
     protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority) {
-        Identifier = identifier;
-        Type = type;
-        Priority = priority;
-        configSync.allCustomValues.Add(this);
     }
 }
