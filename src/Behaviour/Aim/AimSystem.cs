@@ -8,10 +8,8 @@ namespace BetterRiding.Behaviour.Aim
     {
         private static void Postfix()
         {
-            if (Player.m_localPlayer != null)
-            {
-                AimSystem.Tick();
-            }
+            // Tick itself ends the session when there is no local player.
+            AimSystem.Tick();
         }
     }
 
