@@ -338,7 +338,7 @@ public static class CallOwnedPetPatch
                 {
                     saddle.m_nview.InvokeRPC(
                         "RequestControl",
-                        new object[] { player.GetZDOID().UserID });
+                        new object[] { player.GetPlayerID() });
 
                     // The wait gives the control RPC time to go through before the follow target
                     // and flags are cleared.
