@@ -338,7 +338,7 @@ public static class CallOwnedPetPatch
                 {
                     saddle.m_nview.InvokeRPC(
                         "RequestControl",
-                        new object[] { player.GetPlayerID() });
+                        new object[] { player.GetZDOID().UserID });
 
                     // The wait gives the control RPC time to go through before the follow target
                     // and flags are cleared.

@@ -257,10 +257,10 @@ public class Sadle : MonoBehaviour, IDoodadController
         m_character.m_walk = m_speed == Speed.Walk;
     }
 
-    // Makes the player with that player id the rider.
-    private void RPC_RequestControl(long sender, long playerID)
+    // Makes the player whose object that session (user id) made the rider.
+    private void RPC_RequestControl(long sender, long userID)
     {
-        Player rider = Player.GetAllPlayers().FirstOrDefault(p => p.GetPlayerID() == playerID);
+        Player rider = Player.GetAllPlayers().FirstOrDefault(p => p.GetZDOID().UserID == userID);
         if (rider != null && !rider.IsRiding()) rider.StartDoodadControl(this);
     }
 
@@ -279,7 +279,7 @@ public class Sadle : MonoBehaviour, IDoodadController
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || character is not Player player) return false;
-        m_nview.InvokeRPC("RequestControl", player.GetPlayerID());
+        m_nview.InvokeRPC("RequestControl", player.GetZDOID().UserID);
         return true;
     }
 }

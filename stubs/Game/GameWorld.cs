@@ -34,7 +34,11 @@ namespace StandIns
             GameObject go = new("Player");
             go.transform.position = position;
             go.layer = LayerMask.NameToLayer("character");
+            // A remote player's object is made by its own session, numbered here by its player id.
+            long session = ZDOMan.s_sessionID;
+            if (!local) ZDOMan.s_sessionID = playerID;
             go.AddComponent<ZNetView>();
+            ZDOMan.s_sessionID = session;
             go.AddComponent<Rigidbody>();
             go.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1.8f, 0.6f);
             go.GetComponent<BoxCollider>().center = new Vector3(0f, 0.9f, 0f);
