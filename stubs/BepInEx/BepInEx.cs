@@ -23,11 +23,9 @@ namespace BepInEx {
 
     public abstract class BaseUnityPlugin : MonoBehaviour {
         private ConfigFile _config;
-        private ManualLogSource _logger;
 
         public BepInPlugin Metadata => (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
         public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Metadata.GUID + ".cfg"), false, Metadata);
-        public ManualLogSource Logger => _logger ??= BepInEx.Logging.Logger.CreateLogSource(Metadata.Name);
     }
 
     public static class Paths {

@@ -14,9 +14,6 @@ namespace BepInEx.Configuration {
             _keys = new[] { mainKey }.Concat(modifiers).ToArray();
 
         public KeyCode MainKey => _keys is { Length: > 0 } ? _keys[0] : KeyCode.None;
-        public IEnumerable<KeyCode> Modifiers => _keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
-
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
         // The cfg form: main key first, then the modifiers, joined by " + ".
         public override string ToString() => MainKey == KeyCode.None ? "" : string.Join(" + ", _keys);

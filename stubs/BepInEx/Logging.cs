@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace BepInEx.Logging {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
     public static class Logger {
         public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
@@ -26,10 +26,8 @@ namespace BepInEx.Logging {
             System.Console.WriteLine(line);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

@@ -1,6 +1,5 @@
 // Stand-in for the game's characters (Character, Humanoid, Player, Attack, Skills): plain replacements
 // holding only what the plugin calls or patches; the game itself cannot be had here.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -122,7 +121,7 @@ public class Attack
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Swords = 1, Run = 102, Jump = 100, Ride = 110 }
+    public enum SkillType { Ride = 110 }
     public Dictionary<SkillType, float> m_skillLevels = new();
     public float GetSkillFactor(SkillType skillType) => m_skillLevels.TryGetValue(skillType, out float level) ? level / 100f : 0f;
 }

@@ -10,7 +10,7 @@ public class BaseAI : MonoBehaviour
 {
     public Character m_character;
     public ZNetView m_nview;
-    public bool m_alerted, m_moving;
+    public bool m_alerted;
 
     protected virtual void Awake()
     {
@@ -56,13 +56,11 @@ public class BaseAI : MonoBehaviour
         }
         float step = (run ? m_character.m_runSpeed : m_character.m_speed) * dt;
         transform.position += toPoint.normalized * Mathf.Min(step, distance - dist);
-        m_moving = true;
         return false;
     }
 
     public void StopMoving()
     {
-        m_moving = false;
         m_character.m_run = false;
     }
 }

@@ -32,7 +32,7 @@ public class MessageHud : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player }
+    public enum PinType { Icon3 = 3 }
 
     public class PinData
     {
@@ -40,9 +40,6 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Vector3 m_pos;
         public Sprite m_icon;
-        public bool m_save, m_checked;
-        public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
     }
 
     public static Minimap instance;
@@ -54,7 +51,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
     {
-        PinData pin = new() { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        PinData pin = new() { m_pos = pos, m_type = type, m_name = name };
         m_pins.Add(pin);
         return pin;
     }
@@ -134,7 +131,6 @@ public class ItemDrop : MonoBehaviour
         public long m_crafterID;
         public string m_crafterName = "";
         public GameObject m_dropPrefab;
-        public ItemData Clone() => (ItemData)MemberwiseClone();
     }
 
     public ItemData m_itemData = new();

@@ -45,14 +45,10 @@ public class ZNet : MonoBehaviour {
 public class ZNetPeer {
     public ISocket m_socket;
     public ZRpc m_rpc;
-    public bool m_server;
-    public long m_uid;
-    public string m_playerName = "";
 
     public ZNetPeer(ISocket socket, bool server) {
         m_socket = socket;
         m_rpc = new ZRpc(socket);
-        m_server = server;
     }
 }
 
@@ -104,7 +100,6 @@ public class ZRpc {
         if (socket is LoopbackSocket loopback) loopback.m_rpc = this;
     }
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, pkg) => f(rpc);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = (rpc, pkg) => f(rpc, (T)Read(pkg, typeof(T)));
 
     public void Invoke(string method, params object[] parameters) {
@@ -166,7 +161,6 @@ public class ZPackage {
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(string data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);

@@ -10,12 +10,9 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID;
     public uint ID;
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
 }
 
@@ -50,11 +47,8 @@ public class ZDO
 
     public bool Has(int hash) => m_values.ContainsKey(hash);
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object value) && value is T typed ? typed : defaultValue;
-    public void Set(int hash, object value) => m_values[hash] = value;
     public void Set(string name, bool value) => Set(Hash(name), value);
-    public void Set(string name, int value) => Set(Hash(name), value);
     public void Set(string name, long value) => Set(Hash(name), value);
-    public void Set(string name, float value) => Set(Hash(name), value);
     public void Set(string name, string value) => Set(Hash(name), value);
     public void Set(int hash, bool value) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;
@@ -62,16 +56,11 @@ public class ZDO
     public void Set(int hash, string value) => m_values[hash] = value;
     public bool GetBool(string name, bool defaultValue = false) => Get(Hash(name), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => Get(Hash(name), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => Get(Hash(name), defaultValue);
-    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => Get(Hash(name), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(Hash(name), defaultValue);
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 }
@@ -118,9 +107,7 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public void ClaimOwnership() => m_zdo.SetOwner(ZDOMan.GetSessionID());
     public string GetPrefabName() => m_zdo.m_prefabName;
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
 
     public void InvokeRPC(string method, params object[] parameters)
@@ -164,7 +151,6 @@ public static class ZLog
 {
     public static void Log(object o) => Debug.Log(o);
     public static void LogWarning(object o) => Debug.LogWarning(o);
-    public static void LogError(object o) => Debug.LogError(o);
 }
 
 // The game's named buttons over the keys (Joy* names to controller buttons); a reset button

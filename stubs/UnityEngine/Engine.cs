@@ -18,7 +18,6 @@ namespace StandIns
         internal static readonly HashSet<GameObject> Kept = new();
         internal static readonly List<Coroutine> Routines = new();
         private static readonly List<Action> s_posted = new();
-        private static readonly List<(float due, Object obj)> s_later = new();
         private static readonly HashSet<KeyCode> s_held = new(), s_down = new(), s_up = new();
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new();
 
@@ -42,7 +41,7 @@ namespace StandIns
 
         public static void Frames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) Frame(dt); }
 
-        // Posted actions, then time advances, delayed destroys fall due, Start runs on new behaviours,
+        // Posted actions, then time advances, Start runs on new behaviours,
         // then Update, coroutine steps (yield null / WaitForSeconds) and LateUpdate on every enabled
         // MonoBehaviour of every active object; key down/up edges end with the frame.
         public static void Frame(float dt = 1f / 60f)
@@ -51,10 +50,9 @@ namespace StandIns
             lock (s_posted) { actions = s_posted.ToArray(); s_posted.Clear(); }
             foreach (Action a in actions) Run(a);
             Time.frameCount++;
-            Time.deltaTime = Time.unscaledDeltaTime = dt;
+            Time.deltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
-            foreach (var due in s_later.Where(l => l.due <= Time.time).ToArray()) { s_later.Remove(due); Object.Destroy(due.obj); }
             GameObject[] live = Objects.ToArray();
             foreach (MonoBehaviour mb in Behaviours(live).Where(b => !b.m_started).ToArray())
                 if (mb.isActiveAndEnabled) { mb.m_started = true; Send(mb, "Start"); }
@@ -90,16 +88,13 @@ namespace StandIns
         // (and MousePosition) moving from `from` to `to`.
         public static void Drag(GameObject target, Vector2 from, Vector2 to)
         {
-            var e = new PointerEventData(EventSystem.current) { position = from, pressPosition = from };
+            var e = new PointerEventData(EventSystem.current) { position = from };
             MousePosition = from;
             Send<IBeginDragHandler>(target, h => h.OnBeginDrag(e));
-            e.dragging = true;
-            e.delta = to - from;
             e.position = to;
             MousePosition = to;
             Send<IDragHandler>(target, h => h.OnDrag(e));
             Send<IEndDragHandler>(target, h => h.OnEndDrag(e));
-            e.dragging = false;
         }
 
         private static void Send<T>(GameObject target, Action<T> send)
@@ -110,14 +105,13 @@ namespace StandIns
         }
 
         // Like loading a new scene: destroys every live object but those kept by DontDestroyOnLoad,
-        // then clears input, posted actions, timers and screen size; time runs on.
+        // then clears input, posted actions, coroutines and screen size; time runs on.
         public static void Reset()
         {
             foreach (GameObject g in Objects.Where(g => g.transform.parent == null && !Kept.Contains(g)).ToArray()) Object.DestroyImmediate(g);
             Objects.RemoveAll(g => !g);
             Routines.Clear();
             lock (s_posted) s_posted.Clear();
-            s_later.Clear();
             s_held.Clear();
             s_down.Clear();
             s_up.Clear();
@@ -127,8 +121,6 @@ namespace StandIns
             EventSystem.current = null;
             Errors.Clear();
         }
-
-        internal static void DestroyLater(Object obj, float t) => s_later.Add((Time.time + t, obj));
 
         private static void Run(Action action)
         {
@@ -167,7 +159,7 @@ namespace StandIns
                 Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!");
                 return null;
             }
-            var c = new Coroutine { m_owner = owner, m_routine = routine };
+            var c = new Coroutine { m_owner = owner };
             c.m_stack.Push(routine);
             Routines.Add(c);
             Step(c);

@@ -15,7 +15,6 @@ namespace UnityEngine
         internal bool m_active = true;
         internal bool m_dying;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
         {
@@ -28,7 +27,6 @@ namespace UnityEngine
 
         public static GameObject Find(string name) => Engine.Objects.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string tag) => this.tag == tag;
@@ -50,8 +48,7 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type req in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (req != null && GetComponent(req) == null) AddComponent(req);
+                if (r.m_Type0 != null && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             if (componentType == typeof(RectTransform) && !(m_transform is RectTransform)) return ToRectTransform();
             if (typeof(Transform).IsAssignableFrom(componentType)) return m_transform;
             var c = (Component)Activator.CreateInstance(componentType, true);
@@ -135,10 +132,8 @@ namespace UnityEngine
         public GameObject gameObject => m_go;
         public Transform transform => m_go.m_transform;
         public override string name { get => m_go.name; set => m_go.name = value; }
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string tag) => m_go.CompareTag(tag);
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
@@ -177,8 +172,6 @@ namespace UnityEngine
     {
         internal bool m_started;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
-        public void StopCoroutine(IEnumerator routine) => Stop(c => c.m_routine == routine);
         public void StopAllCoroutines() => Stop(c => true);
         private void Stop(Func<Coroutine, bool> which)
         {

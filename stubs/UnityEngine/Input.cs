@@ -22,8 +22,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 

@@ -10,21 +10,10 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0f, 0f);
-        public static Vector2 one => new(1f, 1f);
-        public float magnitude => Mathf.Sqrt(sqrMagnitude);
-        public float sqrMagnitude => x * x + y * y;
-        public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => a * d;
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public override bool Equals(object other) => other is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
@@ -42,9 +31,7 @@ namespace UnityEngine
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
         public static Vector3 right => new(1f, 0f, 0f);
-        public static Vector3 left => new(-1f, 0f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
-        public static Vector3 back => new(0f, 0f, -1f);
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
         public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
@@ -55,23 +42,13 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal) =>
-            planeNormal.sqrMagnitude < 1e-15f ? v : v - planeNormal * (Dot(v, planeNormal) / planeNormal.sqrMagnitude);
         public static float Angle(Vector3 from, Vector3 to)
         {
             float d = Mathf.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
             return d < 1e-15f ? 0f : Mathf.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg;
         }
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 d = target - current;
-            float m = d.magnitude;
-            return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
-        }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
@@ -88,10 +65,6 @@ namespace UnityEngine
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new(0f, 0f, 0f, 1f);
-        public Quaternion normalized
-        {
-            get { float m = Mathf.Sqrt(Dot(this, this)); return m < 1e-15f ? identity : new(x / m, y / m, z / m, w / m); }
-        }
         public static Quaternion operator *(Quaternion a, Quaternion b) => new(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -102,8 +75,6 @@ namespace UnityEngine
             Vector3 u = new(q.x, q.y, q.z), t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
         public override bool Equals(object other) => other is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
         public override int GetHashCode() => (x, y, z, w).GetHashCode();
         public override string ToString() => $"({Mathf.F(x)}, {Mathf.F(y)}, {Mathf.F(z)}, {Mathf.F(w)})";
@@ -180,82 +151,40 @@ namespace UnityEngine
             axis = Vector3.Cross(fromDirection, Vector3.right);
             return AngleAxis(180f, axis.sqrMagnitude > 1e-10f ? axis : Vector3.Cross(fromDirection, Vector3.up));
         }
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = Mathf.Min(Mathf.Abs(Dot(a, b)), 1f);
-            return d > 0.999999f ? 0f : Mathf.Acos(d) * 2f * Mathf.Rad2Deg;
-        }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            if (Dot(a, b) < 0f) b = new(-b.x, -b.y, -b.z, -b.w);
-            return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-        }
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            float d = Dot(a, b);
-            if (d < 0f) { b = new(-b.x, -b.y, -b.z, -b.w); d = -d; }
-            if (d > 0.9995f)
-                return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-            float th = Mathf.Acos(d), s = Mathf.Sin(th), wa = Mathf.Sin((1f - t) * th) / s, wb = Mathf.Sin(t * th) / s;
-            return new(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            return angle == 0f ? to : SlerpUnclamped(from, to, Mathf.Min(1f, maxDegreesDelta / angle));
-        }
     }
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
-        public const float Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = float.Epsilon;
+        public const float PI = (float)Math.PI, Infinity = float.PositiveInfinity;
+        public const float Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
         internal static string F(float v) => v.ToString("F2", CultureInfo.InvariantCulture);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
         public static float Asin(float f) => (float)Math.Asin(f);
         public static float Acos(float f) => (float)Math.Acos(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
-        public static float Min(params float[] values) { float m = values.Length > 0 ? values[0] : 0f; foreach (float v in values) m = Min(m, v); return m; }
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
         public static float Max(params float[] values) { float m = values.Length > 0 ? values[0] : 0f; foreach (float v in values) m = Max(m, v); return m; }
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
-        public static float Round(float f) => (float)Math.Round(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
         public static float DeltaAngle(float current, float target)
         {
             float d = Repeat(target - current, 360f);
             return d > 180f ? d - 360f : d;
         }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) =>
             SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
         // Critically damped spring towards target, reaching it in about smoothTime.
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
         {
@@ -274,8 +203,6 @@ namespace UnityEngine
             }
             return output;
         }
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime) =>
-            SmoothDamp(current, current + DeltaAngle(current, target), ref currentVelocity, smoothTime);
     }
 
     public struct Bounds
@@ -291,7 +218,6 @@ namespace UnityEngine
         public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
         public bool Contains(Vector3 point) =>
             point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
         public bool IntersectRay(Ray ray, out float distance)
         {
             float near = float.NegativeInfinity, far = float.PositiveInfinity;
@@ -326,22 +252,17 @@ namespace UnityEngine
     public struct Rect
     {
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public float x { get; set; }
         public float y { get; set; }
         public float width { get; set; }
         public float height { get; set; }
-        public Vector2 position => new(x, y);
         public Vector2 size => new(width, height);
-        public Vector2 center => new(x + width / 2f, y + height / 2f);
         public Vector2 min => new(xMin, yMin);
-        public Vector2 max => new(xMax, yMax);
         public float xMin => Mathf.Min(x, x + width);
         public float xMax => Mathf.Max(x, x + width);
         public float yMin => Mathf.Min(y, y + height);
         public float yMax => Mathf.Max(y, y + height);
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
         public override string ToString() => $"(x:{Mathf.F(x)}, y:{Mathf.F(y)}, width:{Mathf.F(width)}, height:{Mathf.F(height)})";
     }
 
@@ -349,13 +270,7 @@ namespace UnityEngine
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new(1f, 1f, 1f, 1f);
-        public static Color black => new(0f, 0f, 0f, 1f);
-        public static Color clear => new(0f, 0f, 0f, 0f);
-        public static bool operator ==(Color x, Color y) =>
-            (x.r - y.r) * (x.r - y.r) + (x.g - y.g) * (x.g - y.g) + (x.b - y.b) * (x.b - y.b) + (x.a - y.a) * (x.a - y.a) < 1e-10f;
-        public static bool operator !=(Color x, Color y) => !(x == y);
         public override bool Equals(object other) => other is Color c && r.Equals(c.r) && g.Equals(c.g) && b.Equals(c.b) && a.Equals(c.a);
         public override int GetHashCode() => (r, g, b, a).GetHashCode();
         public override string ToString() =>
@@ -384,6 +299,5 @@ namespace UnityEngine
         }
         private static string Hex(float v) => ((int)Math.Round(Mathf.Clamp01(v) * 255f)).ToString("X2");
         public static string ToHtmlStringRGB(Color color) => Hex(color.r) + Hex(color.g) + Hex(color.b);
-        public static string ToHtmlStringRGBA(Color color) => ToHtmlStringRGB(color) + Hex(color.a);
     }
 }

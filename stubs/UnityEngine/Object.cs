@@ -26,30 +26,23 @@ namespace UnityEngine
         public static implicit operator bool(Object exists) => !Gone(exists);
 
         public static void Destroy(Object obj) => Kill(obj);
-        public static void Destroy(Object obj, float t) { if (t > 0f) Engine.DestroyLater(obj, t); else Kill(obj); }
         public static void DestroyImmediate(Object obj) => Kill(obj);
         public static void DontDestroyOnLoad(Object target) => Engine.Kept.Add(target as GameObject ?? ((Component)target).gameObject);
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             Engine.Objects.Where(g => g && (includeInactive || g.activeInHierarchy))
                 .SelectMany(g => g.m_components.Cast<Object>().Prepend(g)).OfType<T>().ToArray();
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            Clone(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Clone(original, parent, false, (position, rotation));
+            Clone(original, (position, rotation));
 
         internal virtual void OnCloned() { m_id = ++s_ids; m_destroyed = false; }
 
         // Copies the hierarchy and its components field by field; references to the original's own
         // objects (directly, or in arrays and lists) are pointed at their copies. Awake/OnEnable run
         // at once when the copy is active.
-        private static T Clone<T>(T original, Transform parent, bool stays, (Vector3 pos, Quaternion rot)? at) where T : Object
+        private static T Clone<T>(T original, (Vector3 pos, Quaternion rot)? at) where T : Object
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
@@ -68,11 +61,7 @@ namespace UnityEngine
             root.name = src.name + "(Clone)";
             Transform t = root.transform;
             t.m_parent = null;
-            Vector3 wp = src.transform.position;
-            Quaternion wr = src.transform.rotation;
-            if (parent) { t.m_parent = parent; parent.m_children.Add(t); }
             if (at != null) { t.position = at.Value.pos; t.rotation = at.Value.rot; }
-            else if (parent && stays) { t.position = wp; t.rotation = wr; }
             Engine.Objects.AddRange(made);
             if (root.activeInHierarchy) root.Propagate(true);
             return (T)map[original];
@@ -174,11 +163,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-            : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
 
     public class YieldInstruction { }
@@ -192,7 +178,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_owner;
-        internal IEnumerator m_routine;
         internal readonly Stack<IEnumerator> m_stack = new();
         internal float m_wake;
         internal Coroutine m_waitFor;

@@ -9,17 +9,17 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum ShadowCastingMode { On = 1 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum SkinQuality { }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
@@ -30,9 +30,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
@@ -66,16 +63,11 @@ namespace UnityEngine
         internal override Bounds WorldBounds => (rootBone ? rootBone : transform).ToWorld(localBounds);
     }
 
-    public class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-    }
+    public class SpriteRenderer : Renderer { }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -83,18 +75,7 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
     }
 
-    public class Shader : Object
-    {
-        public static Shader Find(string name) => new() { name = name };
-    }
-
-    public class Material : Object
-    {
-        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-        public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
-        public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
-    }
+    public class Material : Object { }
 
     // main: the first enabled camera on an active object tagged "MainCamera". Render draws nothing.
     public class Camera : Behaviour
@@ -115,30 +96,16 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
     }
 
-    public sealed class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-    }
+    public sealed class Texture2D : Texture { }
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
-            this.format = format;
-        }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { }
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool Create() => true;
         public void Release() { }
@@ -146,9 +113,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
     }
 
     public sealed class ParticleSystem : Component
@@ -158,7 +123,6 @@ namespace UnityEngine
         private bool m_loop = true;
         public MainModule main => new(this);
         public bool isPlaying { get; private set; }
-        public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (ParticleSystem p in Systems(withChildren)) p.isPlaying = true; }
         public void Stop() => Stop(true);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
@@ -178,10 +142,8 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public MinMaxCurve(float constant) { constantMin = 0f; constantMax = constant; }
-            public float constantMin { get; set; }
+            public MinMaxCurve(float constant) { constantMax = constant; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new(constant);
         }
     }
@@ -192,7 +154,6 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         private Dictionary<int, object> m_params = new();
-        public float speed { get; set; } = 1f;
         public static int StringToHash(string name)
         {
             unchecked
@@ -207,18 +168,8 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => m_params[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get<bool>(id);
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-        public void SetFloat(int id, float value) => m_params[id] = value;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => Get<float>(id);
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) => m_params[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => Get<int>(id);
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => m_params[id] = true;
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => m_params[id] = false;
         internal override void OnCloned() { base.OnCloned(); m_params = new(m_params); }
     }
 
@@ -233,11 +184,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Font : Object
-    {
-        public Font() { }
-        public Font(string name) => this.name = name;
-    }
+    public sealed class Font : Object { }
 
     public static class Resources
     {

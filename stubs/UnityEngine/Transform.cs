@@ -1,15 +1,14 @@
 // Stand-in for UnityEngine's Transform, RectTransform and RectTransformUtility (position, rotation and
 // scale composed through parents; UI rects on a screen-space canvas): plain replacement; the engine
 // cannot be had here.
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public enum Space { World = 0, Self = 1 }
+    public enum Space { World = 0 }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_parent;
         internal List<Transform> m_children = new();
@@ -35,8 +34,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent is null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -53,8 +50,6 @@ namespace UnityEngine
             Vector3 v = m_rotation * Vector3.Scale(localScale, vector);
             return m_parent is null ? v : m_parent.TransformVector(v);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         private static Vector3 Divide(Vector3 a, Vector3 b) =>
             new(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
 
@@ -62,7 +57,6 @@ namespace UnityEngine
         public Transform root => m_parent is null ? this : m_parent.root;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; t is not null; t = t.m_parent) if (t == parent) return true;
@@ -104,7 +98,6 @@ namespace UnityEngine
             m_parent.m_children.Add(this);
         }
 
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -112,7 +105,6 @@ namespace UnityEngine
             if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp);
         }
 
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
         public void Rotate(Vector3 axis, float angle, Space relativeTo) =>
             rotation = relativeTo == Space.World ? Quaternion.AngleAxis(angle, axis) * rotation : rotation * Quaternion.AngleAxis(angle, axis);
 
@@ -191,8 +183,6 @@ namespace UnityEngine
     public static class RectTransformUtility
     {
         // Screen coordinates are the overlay canvas's world coordinates; the camera is not needed.
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
-            RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
             rect && rect.rect.Contains((Vector2)rect.InverseTransformPoint(screenPoint));
     }

@@ -8,9 +8,9 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
+    public enum TextAnchor { UpperLeft = 0, MiddleCenter = 4, LowerRight = 8 }
+    public enum FontStyle { Bold = 1 }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
@@ -18,7 +18,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
         public bool isRootCanvas => !(transform.parent && transform.parent.GetComponentInParent<Canvas>(true));
     }
@@ -39,8 +38,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> m_calls = new();
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
-        public void RemoveAllListeners() => m_calls.Clear();
         public void Invoke() { foreach (UnityAction call in m_calls.ToArray()) call(); }
     }
 }
@@ -57,16 +54,13 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
         public bool preserveAspect { get; set; }
     }
 
     public class RawImage : Graphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new(0f, 0f, 1f, 1f);
     }
 
     public class Text : Graphic
@@ -76,7 +70,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
     }
 
     // Interactable unless switched off here or by an enabled CanvasGroup above it.
@@ -102,8 +95,8 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class GridLayoutGroup : UIBehaviour
     {
-        public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
+        public enum Constraint { FixedColumnCount = 1 }
+        public enum Axis { Horizontal = 0 }
         public Vector2 cellSize { get; set; } = new(100f, 100f);
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
@@ -116,8 +109,8 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
+        public enum ScreenMatchMode { Expand = 1, Shrink = 2 }
         public ScaleMode uiScaleMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Vector2 referenceResolution { get; set; } = new(800f, 600f);
