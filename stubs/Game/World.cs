@@ -92,7 +92,7 @@ public class ZDOMan
 public class ZNetView : MonoBehaviour
 {
     private ZDO m_zdo;
-    private readonly Dictionary<string, Delegate> m_functions = new();
+    private Dictionary<string, Delegate> m_functions = new();
 
     private void Awake() => m_zdo = (ZDOMan.instance ?? new ZDOMan()).CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject));
 
@@ -102,6 +102,8 @@ public class ZNetView : MonoBehaviour
         if (IsValid() && IsOwner()) m_zdo.SetPosition(transform.position);
     }
 
+    // Each instance registers its own RPCs in Awake; a copy does not share the original's table.
+    internal override void OnCloned() { base.OnCloned(); m_functions = new(); }
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();

@@ -11,6 +11,7 @@ namespace BetterRiding.Tests;
 public class RidingFlightTests
 {
     // A fresh scene; the local player mounts the creature through the saddle's Interact (RequestControl RPC).
+    // A second creature of the same prefab, spawned after it, must answer none of its RPCs.
     private static Sadle Ride(string prefab, float height, out Player player)
     {
         Host.NewWorld();
@@ -18,9 +19,10 @@ public class RidingFlightTests
         player = GameWorld.SpawnPlayer(new Vector3(10f, 0f, 0f));
         player.GetSkills().m_skillLevels[Skills.SkillType.Ride] = 50f;
         Sadle saddle = GameWorld.SpawnCreature(prefab, new Vector3(0f, height, 0f)).GetComponentInChildren<Sadle>();
+        GameWorld.SpawnCreature(prefab, new Vector3(-40f, height, 0f));
         saddle.Interact(player, false, false);
         Engine.Frame();
-        Assert.True(player.IsRiding());
+        Assert.Same(saddle, player.GetDoodadController());
         return saddle;
     }
 
