@@ -611,12 +611,14 @@ namespace BetterRiding {
             }
         }
         /// <summary>
-        /// This runs every frame and drives the static attack and flight controllers. Neither of
-        /// them has its own MonoBehaviour.
+        /// This runs every frame and drives the static attack, flight and aim controllers. None of
+        /// them has its own MonoBehaviour. Aim ticks here, not from Player.Update, so it still ends
+        /// its session when no Player is left.
         /// </summary>
         private void Update() {
             Behaviour.MountAttackController.Update();
             Behaviour.FlightControls.Update();
+            Behaviour.Aim.AimSystem.Tick();
         }
 
         /// <summary>

@@ -109,6 +109,19 @@ public class AimTests
         Engine.Frame();
         Assert.False(AimSystem.Active);
         Assert.False(body.forceRenderingOff);
+
+        // The only player gone (logged out or died alone): the session ends all the same.
+        (player, mount) = Ride("Dragon_Thor_2");
+        body = Part(mount.transform, "Body", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+        CrosshairPrefab();
+        Z();
+        GameObject vfx = GameObject.Find("vfx_Crosshair_Electric_Selririo(Clone)");
+        Assert.True(body.forceRenderingOff && vfx.activeSelf);
+        Object.Destroy(player.gameObject);
+        Engine.Frame();
+        Assert.False(AimSystem.Active);
+        Assert.False(body.forceRenderingOff);
+        Assert.False(vfx.activeSelf);
         Assert.Empty(Engine.Errors);
     });
 
@@ -224,11 +237,9 @@ public class AimTests
         Assert.Empty(Engine.Errors);
     });
 
-    [Fact]
-    public void G6_CrosshairShownAtAimPointScaledReplayedAndHidden() => WithView(false, () =>
+    // Dragon_Thor_2's crosshair effect prefab, a one-shot particle system, registered in ZNetScene.
+    private static void CrosshairPrefab()
     {
-        Ride("Dragon_Thor_2");
-        Cam.rotation = Quaternion.Euler(0f, 30f, 0f);
         GameObject prefab = new("vfx_Crosshair_Electric_Selririo");
         prefab.SetActive(false);
         ParticleSystem.MainModule main = Part(prefab.transform, "Sparks", Vector3.zero).AddComponent<ParticleSystem>().main;
@@ -236,6 +247,14 @@ public class AimTests
         main.duration = 1f;
         main.startLifetime = 0.5f;
         ZNetScene.instance.m_prefabs.Add(prefab);
+    }
+
+    [Fact]
+    public void G6_CrosshairShownAtAimPointScaledReplayedAndHidden() => WithView(false, () =>
+    {
+        Ride("Dragon_Thor_2");
+        Cam.rotation = Quaternion.Euler(0f, 30f, 0f);
+        CrosshairPrefab();
         Z();
         GameObject vfx = GameObject.Find("vfx_Crosshair_Electric_Selririo(Clone)");
         Near(AimSystem.AimPoint, vfx.transform.position);

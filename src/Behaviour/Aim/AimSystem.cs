@@ -3,16 +3,6 @@ using UnityEngine;
 
 namespace BetterRiding.Behaviour.Aim
 {
-    [HarmonyPatch(typeof(Player), "Update")]
-    public static class Selririo_PlayerUpdateAimTick
-    {
-        private static void Postfix()
-        {
-            // Tick itself ends the session when there is no local player.
-            AimSystem.Tick();
-        }
-    }
-
     [HarmonyPatch(typeof(GameCamera), "UpdateCamera")]
     public static class Selririo_GameCameraUpdateCameraAim
     {
