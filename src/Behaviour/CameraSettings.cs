@@ -1,3 +1,4 @@
+using System;
 using BepInEx.Configuration;
 using HarmonyLib;
 
@@ -14,22 +15,28 @@ namespace BetterRiding.Behaviour
         [HarmonyPatch(typeof(GameCamera), "Awake")]
         private static class Selririo_GameCameraAwake
         {
+            private static EventHandler s_maxChanged, s_minChanged;
+
             private static void Postfix(GameCamera __instance)
             {
                 __instance.m_maxDistance = MaxDistance.Value;
                 __instance.m_minDistance = MinDistance.Value;
                 
-                // Adds handlers on every Awake without removing old ones, so earlier handlers
-                // still write to cameras from previous awakes.
-                MaxDistance.SettingChanged += (sender, args) =>
+                // The handlers of an earlier camera are removed, so only the camera that woke
+                // last follows the settings.
+                MaxDistance.SettingChanged -= s_maxChanged;
+                MinDistance.SettingChanged -= s_minChanged;
+                s_maxChanged = (sender, args) =>
                 {
                     __instance.m_maxDistance = MaxDistance.Value;
                 };
                 
-                MinDistance.SettingChanged += (sender, args) =>
+                s_minChanged = (sender, args) =>
                 {
                     __instance.m_minDistance = MinDistance.Value;
                 };
+                MaxDistance.SettingChanged += s_maxChanged;
+                MinDistance.SettingChanged += s_minChanged;
             }
         }
     }

@@ -309,11 +309,13 @@ namespace BetterRiding.Behaviour
                 if (s.m_monsterAI.m_character.m_flying)
                 {
                     // Landing runs before the toggle check and returns early, so a toggle release
-                    // on the same frame is ignored while near the ground.
-                    if (!IsInAir(s))
+                    // on the same frame is ignored while near the ground. A flight that has not
+                    // yet left the ground is a take-off and is not ended.
+                    if (!IsInAir(s) && hasLeftGround)
                     {
                         // Mount has landed, stop flying and ensure animations are off
                         s.m_monsterAI.m_character.m_flying = false;
+                        hasLeftGround = false;
                         if (s.m_monsterAI.m_character.m_body != null)
                         {
                             Vector3 slowPitchZero = s.m_monsterAI.m_character.m_body.velocity;
@@ -341,6 +343,7 @@ namespace BetterRiding.Behaviour
                     s.m_monsterAI.m_character.m_flying = true;
                 }
                 wasKeyPressed = flag1;
+                hasLeftGround = s.m_monsterAI.m_character.m_flying && (hasLeftGround || IsInAir(s));
             }
 
             /// <summary>
@@ -348,6 +351,11 @@ namespace BetterRiding.Behaviour
             /// here.
             /// </summary>
             private static bool wasKeyPressed;
+
+            /// <summary>
+            /// Set once the flying mount is seen off the ground; cleared when it is not flying.
+            /// </summary>
+            private static bool hasLeftGround;
         }
         [HarmonyPatch(typeof(Player), nameof(Player.StartDoodadControl))]
         public static class Player_StartDoodadControl_Patch

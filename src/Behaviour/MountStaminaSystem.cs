@@ -44,10 +44,11 @@ namespace BetterRiding.Behaviour
             if (__instance is Humanoid monster && MountAttackController.IsConfiguredDragon(monster))
             {
                 // Returning false skips the game's jump, so a dragon without enough stamina does
-                // not jump at all.
+                // not jump at all. The game jumps from the ground only, so only then is it paid.
                 if (!stamSys.CanJump())
                     return false;
-                stamSys.OnJumpStart();
+                if (__instance.IsOnGround())
+                    stamSys.OnJumpStart();
             }
 
             return true;
@@ -63,6 +64,15 @@ namespace BetterRiding.Behaviour
         {
             if (__instance == null) return true;
             return MountStaminaSystem.HandleMountedAttack(__instance);
+        }
+
+        // The cost and the cooldown are taken only once the game has started the attack.
+        [HarmonyPatch("StartAttack")]
+        [HarmonyPostfix]
+        private static void StartAttackPostfix(Humanoid __instance, bool __result)
+        {
+            if (__instance != null && __result)
+                MountStaminaSystem.HandleMountedAttack(__instance, true);
         }
     }
 
@@ -181,9 +191,9 @@ namespace BetterRiding.Behaviour
         }
 
         /// <summary>
-        /// Main entry point from patches.
+        /// Main entry point from patches: checks the attack, and pays for it once it has started.
         /// </summary>
-        public static bool HandleMountedAttack(Humanoid instance)
+        public static bool HandleMountedAttack(Humanoid instance, bool attackStarted = false)
         {
             if (instance == null) return true;
 
@@ -217,7 +227,8 @@ namespace BetterRiding.Behaviour
                 }
 
                 // Consume stamina for the attack
-                staminaSystem.OnAttackStart();
+                if (attackStarted)
+                    staminaSystem.OnAttackStart();
                 return true;
             }
             else
@@ -233,9 +244,10 @@ namespace BetterRiding.Behaviour
                     {
                         return false;
                     }
-                    // The timestamp is updated only when the attack is allowed, so blocked
-                    // attempts do not extend the cooldown.
-                    BetterRidingPlugin.s_lastAttackTime = Time.time;
+                    // The timestamp is updated only when the attack has started, so blocked
+                    // or refused attempts do not extend the cooldown.
+                    if (attackStarted)
+                        BetterRidingPlugin.s_lastAttackTime = Time.time;
                 }
                 return true;
             }

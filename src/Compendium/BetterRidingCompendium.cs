@@ -387,14 +387,15 @@ namespace BetterRiding.Compendium
                     return false;
                 }
 
-                // A non-dictionary result is matched by substring on each item's ToString. A title
-                // that is a substring of another text can give a false positive.
+                // A non-dictionary result is matched by substring on each item's ToString, or on
+                // a key-value item's key alone, so a body naming another entry's title does not
+                // count. A title that is a substring of another text can give a false positive.
                 if (value is IEnumerable enumerable)
                 {
                     foreach (object item in enumerable)
                     {
                         if (item == null) continue;
-                        string text = item.ToString();
+                        string text = item is KeyValuePair<string, string> pair ? pair.Key : item.ToString();
                         if (string.IsNullOrEmpty(text)) continue;
                         if (text.Contains(id) || (!string.IsNullOrWhiteSpace(title) && text.Contains(title)))
                             return true;

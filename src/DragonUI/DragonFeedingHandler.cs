@@ -471,7 +471,11 @@ namespace BetterRiding.DragonUI
 
             try
             {
-                bool refunded = TryAddItemSafe(inventory, item);
+                // One unit comes back as an item of its own; the removed item object is the stack
+                // left behind, or an emptied one.
+                ItemDrop.ItemData refund = item.Clone();
+                refund.m_stack = 1;
+                bool refunded = TryAddItemSafe(inventory, refund);
 
                 if (!refunded)
                 {

@@ -432,9 +432,9 @@ namespace BetterRiding.DragonUI
                     continue;
                 }
 
-                // Disabled renderers are skipped so hidden parts of the creature stay hidden in
-                // the preview.
-                if (!source.enabled)
+                // Disabled renderers and those on inactive objects are skipped so hidden parts of
+                // the creature stay hidden in the preview.
+                if (!source.enabled || !source.gameObject.activeInHierarchy)
                 {
                     continue;
                 }
@@ -521,7 +521,7 @@ namespace BetterRiding.DragonUI
                     continue;
                 }
 
-                if (!source.enabled)
+                if (!source.enabled || !source.gameObject.activeInHierarchy)
                 {
                     continue;
                 }

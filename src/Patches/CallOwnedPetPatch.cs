@@ -320,6 +320,12 @@ public static class CallOwnedPetPatch
 
             nextCheck = Time.time + checkInterval;
 
+            // A call ended meanwhile, by the land key for one, ends the wait too.
+            if (!pet.m_nview.IsValid() || !pet.m_nview.GetZDO().GetBool(CalledPetKey, false))
+            {
+                yield break;
+            }
+
             // If the player is already riding, for example having mounted by hand, the call is
             // dropped so the pet stops following.
             if (player.IsRiding())
@@ -684,9 +690,9 @@ public static class CallOwnedPetPatch
                 }
             }
 
-            // The flying state comes from the ZDO on every peer, except while the local player
-            // rides, when the riding controls decide it.
-            if (Player.m_localPlayer == null || !Player.m_localPlayer.IsRiding())
+            // The flying state of a called pet comes from the ZDO on every peer, except while the
+            // local player rides, when the riding controls decide it.
+            if (zdo.GetBool(CalledPetKey, false) && (Player.m_localPlayer == null || !Player.m_localPlayer.IsRiding()))
             {
                 creature.m_flying = zdo.GetBool(CalledPetFlyKey, false);
             }
@@ -711,7 +717,7 @@ public static class CallOwnedPetPatch
 
 /// <summary>
 /// Dismounting is blocked while the mount is airborne. Returning false skips the original
-/// StopDoodadControl, so the rider stays on until the creature is on the ground.
+/// StopDoodadControl, so the rider stays on until the creature is on the ground or swimming.
 /// </summary>
 [HarmonyPatch(typeof(Player), "StopDoodadControl")]
 public static class BlockFlyingDismountPatch
@@ -731,7 +737,8 @@ public static class BlockFlyingDismountPatch
         Character creature = saddle.GetCharacter();
         if (creature == null) return true;
 
-        if (!creature.IsOnGround())
+        // A swimming mount lets its rider off as well.
+        if (!creature.IsOnGround() && !creature.IsSwimming())
         {
             return false;
         }

@@ -59,14 +59,16 @@ namespace BetterRiding.Patches
                 return;
             }
 
-            // Passive wins if both chords are pressed on the same frame, because AggressivePressed
-            // is not evaluated then and its latch is not updated until a later frame.
-            if (DocilePressed())
+            // Passive wins if both chords are pressed on the same frame; both latches are updated
+            // every frame, so holding both chords acts only once.
+            bool docilePressed = DocilePressed();
+            bool aggressivePressed = AggressivePressed();
+            if (docilePressed)
             {
                 SetDocile(humanoid, true);
                 ShowMessage("Passive");
             }
-            else if (AggressivePressed())
+            else if (aggressivePressed)
             {
                 SetDocile(humanoid, false);
                 ShowMessage("Aggressive");

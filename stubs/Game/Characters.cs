@@ -9,7 +9,7 @@ public class Character : MonoBehaviour
     private static readonly List<Character> s_characters = new();
     public string m_name = "";
     public bool m_flying, m_run, m_walk;
-    public float m_health = 100f, m_speed = 4f, m_runSpeed = 8f, m_jumpForce = 8f;
+    public float m_health = 100f, m_speed = 4f, m_runSpeed = 8f, m_jumpForce = 8f, m_waterLevel = -10000f, m_swimDepth = 2f;
     public ZNetView m_nview;
     public Rigidbody m_body;
     public BaseAI m_baseAI;
@@ -45,10 +45,14 @@ public class Character : MonoBehaviour
         return false;
     }
 
+    // Swimming while the water's surface lies more than the swim depth above its feet.
+    public bool IsSwimming() => m_waterLevel - transform.position.y > m_swimDepth;
+
+    // Jumps from the ground only.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Jump(bool force = false)
     {
-        if (m_body == null) return;
+        if (m_body == null || !IsOnGround()) return;
         Vector3 velocity = m_body.velocity;
         velocity.y = m_jumpForce;
         m_body.velocity = velocity;

@@ -131,6 +131,8 @@ public class ItemDrop : MonoBehaviour
         public long m_crafterID;
         public string m_crafterName = "";
         public GameObject m_dropPrefab;
+
+        public ItemData Clone() => (ItemData)MemberwiseClone();
     }
 
     public ItemData m_itemData = new();

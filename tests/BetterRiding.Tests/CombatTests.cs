@@ -151,6 +151,12 @@ public class CombatTests : IDisposable
         Host.Tap(KeyCode.Space);
         Assert.Equal(0f, _mount.m_body.velocity.y);
         Assert.Equal(20f, Stamina);
+        Stamina = 100f;
+        _mount.transform.position = new Vector3(0f, 20f, 0f); // airborne: the game makes no jump, nothing is paid
+        Host.Tap(KeyCode.Space);
+        Assert.Equal(100f, Stamina);
+        _mount.transform.position = Vector3.zero;
+        Stamina = 20f;
         Set("6 - Mount Stamina", "Jumping Drains Stamina", false);
         Host.Tap(KeyCode.Space);
         Assert.Equal(_mount.m_jumpForce, _mount.m_body.velocity.y);
@@ -159,6 +165,7 @@ public class CombatTests : IDisposable
         Stamina = 100f;
         Host.Tap(KeyCode.Mouse0);
         Host.Tap(KeyCode.Mouse0); // while the first attack runs: no attack, nothing paid
+        Assert.False(_mount.StartAttack(null, false)); // the game refuses it: nothing paid
         Assert.Equal(60f, Stamina);
         Engine.Frames(40);
         Assert.Equal("ATK_stompmoder_selririo", Fire(KeyCode.Mouse0));

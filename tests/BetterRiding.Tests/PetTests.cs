@@ -134,6 +134,9 @@ public class PetTests
         Shift(KeyCode.V);
         Assert.Equal("Center: Stay.", Hud.Last());
         Assert.True(!dragon.m_flying && !animator.GetBool("flying") && !Called(dragon) && Follows(dragon) == null);
+        ann.transform.position = dragon.transform.position + Vector3.right; // the ended call asks no saddle
+        Engine.Frames(30);
+        Assert.False(ann.IsRiding());
     }, ("Enable Bonding Restrictions", true), ("Follow Distance", 5f));
 
     // D3: a called pet that comes within 3 m is asked to take the player as rider; the call's
@@ -182,8 +185,11 @@ public class PetTests
     [Fact]
     public void D4_AiUpdateReappliesCallAndDismountEndsIt() => Run(ann =>
     {
-        Humanoid dragon = Pet("Dragon_Fire_2", 40f, 0f), boar = Pet("Boar", -3f, 0f);
+        Humanoid dragon = Pet("Dragon_Fire_2", 40f, 0f), boar = Pet("Boar", -3f, 0f), wild = Pet("Dragon_Fire_3", 0f, 60f, false);
         Bond(dragon, 7);
+        wild.m_flying = true; // never called: its own flight is left alone
+        Engine.Frame();
+        Assert.True(wild.m_flying);
         Shift(KeyCode.F);
         dragon.m_flying = false;
         dragon.m_run = true;

@@ -82,6 +82,9 @@ public class RidingFlightTests
         Assert.Equal(new Vector3(3f, 0f, 0f), s.m_character.m_body.velocity);
         Assert.False(Anim(s).GetBool("IsAscending"));
         Assert.False(Anim(s).GetBool("IsDescending"));
+        Host.Tap(KeyCode.F); // a take-off from near the ground is not ended before it leaves
+        Engine.Frames(3);
+        Assert.True(s.m_character.m_flying);
         Assert.Empty(Engine.Errors);
     }
 
@@ -137,7 +140,7 @@ public class RidingFlightTests
             GameCamera.instance.transform.rotation = Quaternion.Euler(0f, 120f, 0f);
             Host.Tap(KeyCode.F);
             Engine.Hold(KeyCode.W);
-            Host.Tap(KeyCode.Space); // the mount climbs at 8 m/s: pitch -16, clamped to -10
+            s.m_character.m_body.velocity = new Vector3(0f, 8f, 0f); // the mount climbs at 8 m/s: pitch -16, clamped to -10
             Engine.Frames(300);
             Angles(new Vector3(-10f, 30f, -20f), t.localEulerAngles);
             Engine.Release(KeyCode.W);
@@ -176,6 +179,9 @@ public class RidingFlightTests
         Sadle lox = Ride("Lox", 20f, out player);
         player.StopDoodadControl();
         Assert.Same(lox, player.GetDoodadController());
+        lox.m_character.m_waterLevel = 23f; // swimming: the rider may get off
+        player.StopDoodadControl();
+        Assert.False(player.IsRiding());
         Assert.Empty(Engine.Errors);
     }
 
