@@ -411,9 +411,9 @@ namespace BetterRiding.Behaviour
 
             // Iterates over a copy of the keys because RemoveDragonPin modifies DragonPins inside
             // the loop.
-            List<ZDOID> staleIds = new List<ZDOID>(DragonPins.Keys);
+            List<ZDOID> trackedIds = new List<ZDOID>(DragonPins.Keys);
 
-            foreach (ZDOID id in staleIds)
+            foreach (ZDOID id in trackedIds)
             {
                 Minimap.PinData pinData;
                 if (!DragonPins.TryGetValue(id, out pinData))
@@ -475,18 +475,18 @@ namespace BetterRiding.Behaviour
                 object result = ZDOManGetZDOMethod.Invoke(ZDOMan.instance, new object[] { id });
                 return result as ZDO;
             }
-            catch (TargetInvocationException exArg)
+            catch (TargetInvocationException ex)
             {
-                if (exArg.InnerException is ArgumentOutOfRangeException)
+                if (ex.InnerException is ArgumentOutOfRangeException)
                 {
                     // Reflection wraps exceptions in TargetInvocationException; unwrapping it lets
                     // the catch blocks in Player_Update_Postfix match the inner exception.
-                    throw exArg.InnerException;
+                    throw ex.InnerException;
                 }
 
-                if (exArg.InnerException is IndexOutOfRangeException)
+                if (ex.InnerException is IndexOutOfRangeException)
                 {
-                    throw exArg.InnerException;
+                    throw ex.InnerException;
                 }
 
                 return null;

@@ -318,31 +318,31 @@ namespace BetterRiding.Behaviour
                         hasLeftGround = false;
                         if (s.m_monsterAI.m_character.m_body != null)
                         {
-                            Vector3 slowPitchZero = s.m_monsterAI.m_character.m_body.velocity;
+                            Vector3 velocity = s.m_monsterAI.m_character.m_body.velocity;
                             // Only vertical velocity is removed; horizontal speed carries over
                             // into ground movement.
-                            slowPitchZero.y = 0.0f;
-                            s.m_monsterAI.m_character.m_body.velocity = slowPitchZero;
+                            velocity.y = 0.0f;
+                            s.m_monsterAI.m_character.m_body.velocity = velocity;
                         }
-                        Animator animator1 = s.m_monsterAI.m_character.GetComponentInChildren<Animator>();
-                        if ((bool)(UnityEngine.Object)animator1)
+                        Animator animator = s.m_monsterAI.m_character.GetComponentInChildren<Animator>();
+                        if ((bool)(UnityEngine.Object)animator)
                         {
-                            animator1.SetBool("IsAscending", false);
-                            animator1.SetBool("IsDescending", false);
+                            animator.SetBool("IsAscending", false);
+                            animator.SetBool("IsDescending", false);
                         }
                         return;
                     }
                 }
 
                 // Handle flight toggle
-                bool flag1 = InputHelper.GetKeyDual(FlightControls.FlightToggleKey.Value, FlightControls.FlightToggleKeyController.Value);
+                bool toggleKeyDown = InputHelper.GetKeyDual(FlightControls.FlightToggleKey.Value, FlightControls.FlightToggleKeyController.Value);
                 // Flight starts on key release, a pressed-then-released edge across frames, not on
                 // key press.
-                if (wasKeyPressed && !flag1 && !s.m_monsterAI.m_character.m_flying)
+                if (wasKeyPressed && !toggleKeyDown && !s.m_monsterAI.m_character.m_flying)
                 {
                     s.m_monsterAI.m_character.m_flying = true;
                 }
-                wasKeyPressed = flag1;
+                wasKeyPressed = toggleKeyDown;
                 hasLeftGround = s.m_monsterAI.m_character.m_flying && (hasLeftGround || IsInAir(s));
             }
 

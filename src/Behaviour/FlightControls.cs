@@ -80,7 +80,7 @@ namespace BetterRiding.Behaviour
                     if (doodadController != null)
                     {
                         // Check if this is a Yggdrasil dragon
-                        string[] sYggdrasilDragon = new string[]
+                        string[] yggdrasilDragonNames = new string[]
                         {
                             "DModer_Selririo", "DModer_Selririo1", "DModer_Selririo2", "DModer_Selririo3", "DModer_Selririo4",
                             "dragon_selririo0_fire", "dragon_selririo1_fire", "dragon_selririo2_fire", "dragon_selririo3_fire", "dragon_selririo4_fire", "dragon_selririo5_fire", "dragon_selririo6_fire",
@@ -94,7 +94,7 @@ namespace BetterRiding.Behaviour
                         };
 
                         bool isSelririoDragon = false;
-                        foreach (string dragonName in sYggdrasilDragon)
+                        foreach (string dragonName in yggdrasilDragonNames)
                         {
                             // Substring match on the object name, so clone suffixes and variants
                             // containing a listed name also match.

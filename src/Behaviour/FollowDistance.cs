@@ -14,19 +14,19 @@ namespace BetterRiding.Behaviour
         {
             if (!__instance.m_character.IsTamed())
                 return true;
-            var tamingDistance = BetterRidingPlugin.FollowDistance.Value;
+            var followDistance = BetterRidingPlugin.FollowDistance.Value;
             //distance from leader
             var targetDistance = Vector3.Distance(go.transform.position, __instance.transform.position);
             // Runs when farther than six times the follow distance, for example beyond 30 when the
             // setting is 5; within the distance itself the creature stops.
-            var run = targetDistance > (tamingDistance * 6);
-            if (targetDistance <= tamingDistance)
+            var run = targetDistance > (followDistance * 6);
+            if (targetDistance <= followDistance)
             {
                 __instance.StopMoving();
             }
             else
             {
-                __instance.MoveTo(dt, go.transform.position, tamingDistance, run);
+                __instance.MoveTo(dt, go.transform.position, followDistance, run);
             }
             // Returning false skips the game's own Follow, so the configured distance fully
             // replaces it.

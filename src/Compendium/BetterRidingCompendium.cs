@@ -114,10 +114,10 @@ namespace BetterRiding.Compendium
                 // body is overwritten each session. The check then decides whether retrying can
                 // stop.
                 RefreshKnownText(__instance, CommandsId, CommandsTitle, CommandsBody);
-                bool commandsKnow = IsKnown(__instance, CommandsId, CommandsTitle);
+                bool commandsKnown = IsKnown(__instance, CommandsId, CommandsTitle);
 
                 // Stop retrying once the Commands entry exists.
-                s_defaultEntriesEnsured = commandsKnow;
+                s_defaultEntriesEnsured = commandsKnown;
 
                 if (s_defaultEntriesEnsured)
                 {

@@ -50,7 +50,7 @@ namespace BetterRiding.DragonUI
                 return;
             }
 
-            string playerName =
+            string hoverName =
                 mount.GetHoverName();
 
             string fullName =
@@ -58,27 +58,27 @@ namespace BetterRiding.DragonUI
 
             // Leaves the text untouched unless it begins with the hover name exactly, since the
             // split relies on that prefix.
-            if (string.IsNullOrEmpty(playerName)
+            if (string.IsNullOrEmpty(hoverName)
                 || string.IsNullOrEmpty(fullName)
                 || !fullName.StartsWith(
-                    playerName,
+                    hoverName,
                     System.StringComparison.Ordinal))
             {
                 return;
             }
 
-            string mountName =
+            string statusText =
                 fullName.Substring(
-                    playerName.Length);
+                    hoverName.Length);
 
             Color nameColor =
                 GetMountNameColor(mount);
 
-            string playerColor =
+            string nameColorHex =
                 ColorUtility.ToHtmlStringRGB(
                     nameColor);
 
-            string mountColor =
+            string statusColorHex =
                 ColorUtility.ToHtmlStringRGB(
                     Color.white);
 
@@ -90,11 +90,11 @@ namespace BetterRiding.DragonUI
                 Color.white;
 
             __instance.m_mountNameText.text =
-                "<color=#" + playerColor + ">" +
-                EscapeRichText(playerName) +
+                "<color=#" + nameColorHex + ">" +
+                EscapeRichText(hoverName) +
                 "</color>" +
-                "<color=#" + mountColor + ">" +
-                EscapeRichText(mountName) +
+                "<color=#" + statusColorHex + ">" +
+                EscapeRichText(statusText) +
                 "</color>";
         }
 

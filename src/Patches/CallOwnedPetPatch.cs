@@ -59,8 +59,8 @@ public static class CallOwnedPetPatch
                 return;
             }
 
-            ParameterInfo[] args = showMethod.GetParameters();
-            object[] invokeArgs = new object[args.Length];
+            ParameterInfo[] parameters = showMethod.GetParameters();
+            object[] invokeArgs = new object[parameters.Length];
 
             invokeArgs[0] = MessageHud.MessageType.Center;
             invokeArgs[1] = message;
@@ -68,9 +68,9 @@ public static class CallOwnedPetPatch
             // Trailing parameters take their declared default, else a zeroed value type, else
             // null, so Invoke gets a full argument array and does not throw a parameter count
             // mismatch.
-            for (int i = 2; i < args.Length; i++)
+            for (int i = 2; i < parameters.Length; i++)
             {
-                ParameterInfo param = args[i];
+                ParameterInfo param = parameters[i];
 
                 if (param.HasDefaultValue)
                 {

@@ -125,8 +125,8 @@ public static class AimSystem
 			}
 		}
 
-		Sadle? walkSide = player.m_doodadController as Sadle;
-		if (walkSide == null || !player.IsAttached())
+		Sadle? saddle = player.m_doodadController as Sadle;
+		if (saddle == null || !player.IsAttached())
 		{
 			if (Active) Stop();
 			return;
@@ -145,7 +145,7 @@ public static class AimSystem
 			}
 			else
 			{
-				Start(walkSide);
+				Start(saddle);
 				// Start can abort through Stop, so the messages show only if it really went
 				// active.
 				if (Active)
