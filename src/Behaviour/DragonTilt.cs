@@ -325,7 +325,7 @@ namespace BetterRiding.Behaviour
                             s.m_monsterAI.m_character.m_body.velocity = velocity;
                         }
                         Animator animator = s.m_monsterAI.m_character.GetComponentInChildren<Animator>();
-                        if ((bool)(UnityEngine.Object)animator)
+                        if (animator)
                         {
                             animator.SetBool("IsAscending", false);
                             animator.SetBool("IsDescending", false);
@@ -420,7 +420,7 @@ namespace BetterRiding.Behaviour
 
                         // Without an Animator, the hotkeys are ignored entirely and direction
                         // stays horizontal.
-                        if ((bool)(UnityEngine.Object)animator)
+                        if (animator)
                         {
                             if (InputHelper.GetKeyDual(BetterRidingPlugin.KeyUp.Value, BetterRidingPlugin.KeyUpController.Value))
                             {
@@ -461,7 +461,7 @@ namespace BetterRiding.Behaviour
                     speed = Sadle.Speed.Turn;
                 // Sends the speed as an int because the RPC carries it as a plain value rather
                 // than as the enum.
-                __instance.m_nview.InvokeRPC("Controls", (object)direction, (object)(int)speed, (object)skillFactor);
+                __instance.m_nview.InvokeRPC("Controls", direction, (int)speed, skillFactor);
             }
 
         }

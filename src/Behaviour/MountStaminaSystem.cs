@@ -102,7 +102,7 @@ namespace BetterRiding.Behaviour
         {
             // Only the network owner writes the stamina value; on other clients the action is
             // allowed but no cost is paid.
-            if (!(bool) m_saddle || !(bool) m_nview || !m_nview.IsValid() || !m_nview.IsOwner())
+            if (!m_saddle || !m_nview || !m_nview.IsValid() || !m_nview.IsOwner())
                     return;
 
             float currentStamina = m_saddle.GetStamina();
@@ -129,7 +129,7 @@ namespace BetterRiding.Behaviour
             if (!BetterRidingPlugin.EnableAttackStaminaDrain.Value)
                 return true; // Feature disabled, always allow attack
 
-            if (!(bool) m_saddle || !(bool) m_nview || !m_nview.IsValid())
+            if (!m_saddle || !m_nview || !m_nview.IsValid())
                     return false;
 
             float currentStamina = m_saddle.GetStamina();

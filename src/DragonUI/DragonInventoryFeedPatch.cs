@@ -44,9 +44,7 @@ namespace BetterRiding.DragonUI
         {
             return AccessTools.Method(
                 typeof(InventoryGui),
-                "OnDropOutside",
-                null,
-                null
+                "OnDropOutside"
             );
         }
 

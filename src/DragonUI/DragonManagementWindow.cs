@@ -22,7 +22,7 @@ namespace BetterRiding.DragonUI
         /// </summary>
         private static readonly string[] NameColors =
         {
-            "FF9E29", "FFB81F", "FF4040", "7CFC00", "40C0FF", "B266FF", "FFFFFF"
+            DefaultNameColorHex, "FFB81F", "FF4040", "7CFC00", "40C0FF", "B266FF", "FFFFFF"
         };
 
         private static GameObject? _canvasObject;

@@ -772,12 +772,9 @@ namespace BetterRiding.DragonUI
             bounds = CalculateBounds();
 
             float radius = Mathf.Max(
-                new float[]
-                {
-                    bounds.size.x,
-                    bounds.size.y,
-                    bounds.size.z
-                });
+                bounds.size.x,
+                bounds.size.y,
+                bounds.size.z);
 
             // Tiny or degenerate bounds fall back to a 1-unit size so the camera is not placed
             // inside the model.
