@@ -64,8 +64,8 @@ namespace BetterRiding.DragonUI
                 }
             }
 
-            // Stored every frame, including when the player is absent from nothing, so releasing
-            // either key re-arms the toggle.
+            // Stored every frame, also when the toggle opened nothing, so releasing either key
+            // re-arms the toggle.
             _toggleKeyWasDown = toggleDown;
         }
 

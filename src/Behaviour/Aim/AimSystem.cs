@@ -19,15 +19,15 @@ public static class AimSystem
 
 	/// <summary>Current world-space aim point. Auto-targeting is disabled; this is camera-forward based.</summary>
 	public static Vector3 AimPoint { get; private set; }
-	public static Character? LockedTarget { get; private set; } // Stub always null now
+	public static Character? LockedTarget { get; private set; } // Always null; auto-targeting is disabled
 	public static Transform? OriginBone { get; private set; }
 	public static Character? Mount { get; private set; }
 
 	public static bool FirstPersonAimActive { get; private set; } = true;
 
-	// Stub properties for renderers
+	// Target queries for renderers; always empty
 	public static Character? GetEffectiveTarget() => null;
-	public static bool IsTargetLock => false; // Auto-targeting removed
+	public static bool IsTargetLock => false; // Auto-targeting is disabled
 	[CanBeNull] private static Sadle _sadle;
 	
 	// Track colliders that belong to the mount to exclude from raycast
